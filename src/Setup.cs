@@ -15,12 +15,12 @@ internal static class Setup {
     private const string RegistryPath = "Software\\Microsoft\\Windows\\CurrentVersion\\Uninstall\\Eltario-claude-code";
 
     private static readonly string[][] Payload = new string[][] {
-        new string[] { "Eltario.App.exe", "8cc342574800b7c4e51504a2c4c07392e38a1f1824fb3cb5e75c3ba0ef6bfedd" },
+        new string[] { "Eltario.App.exe", "d0dd666f0a10b729df02a49db1d0dbfc6fccf275f0c7239cc585107a155ac761" },
         new string[] { "Microsoft.Web.WebView2.Core.dll", "88a3b62f45225a811cdb85df6dfd95c2bff9a0e43e3b04f813b125eaca56cc9f" },
         new string[] { "Microsoft.Web.WebView2.WinForms.dll", "29fc954c3fde1749817d158f3dd5ebe9efd3b3ce9708d86092fb1e9f023a1cb0" },
         new string[] { "WebView2Loader.dll", "462b36fd1be6ca9f7563466a89e57c41ef4a4def3e0a84fa885d203aea4a3aaf" },
-        new string[] { "LICENSE.txt", "0af8f1b807512aae39c2ac1aa4d0cae65cabecb6fd554b8439a5162a0d6eca55" },
-        new string[] { "NOTICE.txt", "106423785c5b7eba0a8e61d1837f2132e9c828e20ad530f565d981c1df60dd90" }
+        new string[] { "LICENSE.txt", "0e121afaf703bee69346cb76ec1bed2403fd164c354ab88e5938bb7ff52b9e69" },
+        new string[] { "NOTICE.txt", "bddbe217871280b20418054b89feac5392d8dc4267265f19d91bab52c8bcb344" }
     };
 
     private static string Root {
