@@ -11,8 +11,13 @@ using Xunit;
 // answers its message boxes in turn with xdotool, one key sequence a box.
 internal sealed class SetupRun {
     public static readonly string SetupExe = Path.Combine(AppContext.BaseDirectory, "Setup.exe");
+    public const string Release = "1.0.0-0fb4c36efe81";
 
     public readonly string Home = Directory.CreateTempSubdirectory("setup-test-").FullName;
+
+    public string Root {
+        get { return Path.Combine(Home, ".local", "share", "Eltario", "DesktopApps", "claude-code"); }
+    }
 
     public int Start(string executable, string workingDirectory, string arguments, params string[] answers) {
         ProcessStartInfo info = new ProcessStartInfo("mono", "\"" + executable + "\" " + arguments);
@@ -29,6 +34,11 @@ internal sealed class SetupRun {
             }
             return setup.ExitCode;
         }
+    }
+
+    // OK at the first question, then the error box that Register shows under Mono (no COM).
+    public void Install() {
+        Start(SetupExe, Home, "", "Return", "Return");
     }
 
     private static string Answer(string answered, string keys) {
