@@ -11,6 +11,7 @@ using Xunit;
 // answers its message boxes in turn with xdotool, one key sequence a box.
 internal sealed class SetupRun {
     public static readonly string SetupExe = Path.Combine(AppContext.BaseDirectory, "Setup.exe");
+    public static readonly string Stubs = Path.GetFullPath(Path.Combine(AppContext.BaseDirectory, "../../../../stubs"));
     public const string Release = "1.0.0-0fb4c36efe81";
 
     public readonly string Home = Directory.CreateTempSubdirectory("setup-test-").FullName;

@@ -1,5 +1,6 @@
 using System.IO;
 using System.Linq;
+using System.Threading;
 using Xunit;
 
 public class SetupTests {
@@ -58,5 +59,27 @@ public class SetupTests {
         SetupRun run = new SetupRun();
         Assert.Equal(0, run.Start(SetupRun.SetupExe, run.Home, "", "Tab Return"));
         Assert.False(Directory.Exists(Path.Combine(run.Home, ".local", "share")));
+    }
+
+    [Fact]
+    public void UninstallNoKeepsTheInstall() {
+        SetupRun run = new SetupRun();
+        run.Install();
+        string uninstall = Path.Combine(run.Root, SetupRun.Release, "Uninstall.exe");
+        Assert.Equal(0, run.Start(uninstall, SetupRun.Stubs, "--uninstall", "Tab Return"));
+        Thread.Sleep(3000);
+        AssertInstalled(Path.Combine(run.Root, SetupRun.Release));
+    }
+
+    [Fact]
+    public void UninstallYesRemovesRoot() {
+        SetupRun run = new SetupRun();
+        run.Install();
+        string uninstall = Path.Combine(run.Root, SetupRun.Release, "Uninstall.exe");
+        Assert.Equal(0, run.Start(uninstall, SetupRun.Stubs, "--uninstall", "Return"));
+        for (int tries = 0; tries < 200 && Directory.Exists(run.Root); tries++) {
+            Thread.Sleep(100);
+        }
+        Assert.False(Directory.Exists(run.Root));
     }
 }
