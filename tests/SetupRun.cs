@@ -42,6 +42,11 @@ internal sealed class SetupRun {
         Start(SetupExe, Home, "", "Return", "Return");
     }
 
+    // The installed Uninstall.exe, started from stubs/ so that it finds the PowerShell stand-in.
+    public int Uninstall(string answer) {
+        return Start(Path.Combine(Root, Release, "Uninstall.exe"), Stubs, "--uninstall", answer);
+    }
+
     private static string Answer(string answered, string keys) {
         for (int tries = 0; tries < 300; tries++) {
             Thread.Sleep(100);

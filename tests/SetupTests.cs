@@ -65,8 +65,8 @@ public class SetupTests {
     public void UninstallNoKeepsTheInstall() {
         SetupRun run = new SetupRun();
         run.Install();
-        string uninstall = Path.Combine(run.Root, SetupRun.Release, "Uninstall.exe");
-        Assert.Equal(0, run.Start(uninstall, SetupRun.Stubs, "--uninstall", "Tab Return"));
+        Assert.Equal(0, run.Uninstall("Tab Return"));
+        // Past the two seconds that a started removal would sleep first.
         Thread.Sleep(3000);
         AssertInstalled(Path.Combine(run.Root, SetupRun.Release));
     }
@@ -75,8 +75,7 @@ public class SetupTests {
     public void UninstallYesRemovesRoot() {
         SetupRun run = new SetupRun();
         run.Install();
-        string uninstall = Path.Combine(run.Root, SetupRun.Release, "Uninstall.exe");
-        Assert.Equal(0, run.Start(uninstall, SetupRun.Stubs, "--uninstall", "Return"));
+        Assert.Equal(0, run.Uninstall("Return"));
         for (int tries = 0; tries < 200 && Directory.Exists(run.Root); tries++) {
             Thread.Sleep(100);
         }
