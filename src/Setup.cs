@@ -31,7 +31,7 @@ internal static class Setup {
 
     private static string Shortcut {
         get {
-            return Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.Programs), "Eltario Claude Code.lnk");
+            return Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.Programs), AppName + ".lnk");
         }
     }
 
@@ -71,7 +71,7 @@ internal static class Setup {
 
     private static bool VerifyInstalled(string directory) {
         if (!File.Exists(Path.Combine(directory, "app.info"))
-            || File.ReadAllText(Path.Combine(directory, "app.info")) != "Eltario Claude Code\n" + StartUrl + "\n") {
+            || File.ReadAllText(Path.Combine(directory, "app.info")) != AppName + "\n" + StartUrl + "\n") {
             return false;
         }
         foreach (string[] file in Payload) {
