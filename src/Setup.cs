@@ -166,12 +166,12 @@ internal static class Setup {
         string command = "Start-Sleep -Seconds 2; Remove-Item -LiteralPath '" + Root.Replace("'", "''") + "' -Recurse -Force";
         string powershell = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.System),
             "WindowsPowerShell", "v1.0", "powershell.exe");
-        ProcessStartInfo started = new ProcessStartInfo(powershell,
+        ProcessStartInfo startInfo = new ProcessStartInfo(powershell,
             "-NoProfile -NonInteractive -EncodedCommand " + Convert.ToBase64String(System.Text.Encoding.Unicode.GetBytes(command)));
-        started.UseShellExecute = false;
-        started.CreateNoWindow = true;
-        started.WindowStyle = ProcessWindowStyle.Hidden;
-        Process.Start(started);
+        startInfo.UseShellExecute = false;
+        startInfo.CreateNoWindow = true;
+        startInfo.WindowStyle = ProcessWindowStyle.Hidden;
+        Process.Start(startInfo);
     }
 
     [STAThread]
@@ -200,9 +200,9 @@ internal static class Setup {
             string executable = Install();
             if (MessageBox.Show("Eltario Claude Code is installed. Open it now?",
                 "Eltario Claude Code Setup", MessageBoxButtons.YesNo) == DialogResult.Yes) {
-                ProcessStartInfo started = new ProcessStartInfo(executable);
-                started.UseShellExecute = true;
-                Process.Start(started);
+                ProcessStartInfo startInfo = new ProcessStartInfo(executable);
+                startInfo.UseShellExecute = true;
+                Process.Start(startInfo);
             }
             return 0;
         } catch (Exception error) {
